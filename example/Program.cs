@@ -70,10 +70,12 @@ namespace Example
             Console.WriteLine("after WoodPortalRecipe = FineWood:lots, build menu shows: " + Hud.instance.m_pieceInfo);
             woodRecipe.Value = saved;
 
-            Setting<bool>("1. Portals", "Enabled").Value = false;
+            ConfigEntry<bool> enabled = Setting<bool>("1. Portals", "Enabled");
+            bool savedEnabled = enabled.Value;
+            enabled.Value = false;
             foreach (string name in new[] { "portal_wood", "portal_stone", "portal" })
                 Console.WriteLine($"Enabled = false, {name}: {Recipe(Prefab(name))}");
-            Setting<bool>("1. Portals", "Enabled").Value = true;
+            enabled.Value = savedEnabled;
         }
 
         private static void Clock()
@@ -222,7 +224,7 @@ namespace Example
 
         private static Piece Prefab(string name) => ZNetScene.instance.m_prefabs.Find(p => p.name == name).GetComponent<Piece>();
         private static ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>();
-        private static string Recipe(Piece p) => string.Join(", ", p.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount));
+        private static string Recipe(Piece p) => string.Join(", ", p.m_resources.Select(r => (r.m_resItem != null ? r.m_resItem.name : "?") + " x" + r.m_amount));
         private static string Items(Inventory inv) => inv.GetAllItems().Count == 0 ? "(empty)" : string.Join(", ", inv.GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
     }
 }
