@@ -35,7 +35,7 @@ public class Hud : MonoBehaviour
     {
         var reqs = new List<string>();
         foreach (Piece.Requirement r in piece.m_resources)
-            reqs.Add(r.m_resItem.gameObject.name + " x" + r.m_amount);
+            reqs.Add((r.m_resItem != null ? r.m_resItem.gameObject.name : "?") + " x" + r.m_amount);
         m_pieceInfo = Localization.instance.Localize(piece.m_name) + ": " + string.Join(", ", reqs);
     }
 }
