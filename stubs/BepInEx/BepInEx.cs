@@ -141,7 +141,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Convert.ChangeType(value, SettingType, CultureInfo.InvariantCulture); }
-            catch (FormatException) { }
+            catch (Exception) { }
         }
 
         internal static string Serialize(object value)
