@@ -15,7 +15,7 @@ namespace HomesteadPack
         internal static readonly string[] PhasesEn =
             { "Midnight", "Night", "Dawn", "Morning", "Noon", "Afternoon", "Evening", "Dusk" };
         internal static readonly string[] PhasesUk =
-            { "Північ", "Ніч", "Світанок", "Ранок", "Полудень", "Пообідь", "Вечір", "Сутінки" };
+            { "Північ", "Ніч", "Світанок", "Ранок", "Полудень", "Пообіддя", "Вечір", "Сутінки" };
 
         /// <summary>Called once from Awake. The keys are the piece tokens without their '$'.</summary>
         public static void Register()
