@@ -188,20 +188,22 @@ namespace HomesteadPack {
       return (float)((uint)(h ^ (int)((uint)h >> 16)) & 0xFFFFFFu) / 16777215f;
     }
 
-    // Tileable value noise over a 128 px square with the given lattice period.
-    private static float Noise(float x, float y, int period, int seed) {
-      float fx = x / 128f * period, fy = y / 128f * period;
+    // Tileable value noise over a 128 px square with the given lattice period (along y, periodY
+    // when it is given).
+    private static float Noise(float x, float y, int period, int seed, int periodY = 0) {
+      if (periodY == 0) periodY = period;
+      float fx = x / 128f * period, fy = y / 128f * periodY;
       int ix = Mathf.FloorToInt(fx), iy = Mathf.FloorToInt(fy);
       float tx = fx - ix, ty = fy - iy;
       // Smoothstep fade so the lattice cells join without visible creases.
       tx = tx * tx * (3f - 2f * tx);
       ty = ty * ty * (3f - 2f * ty);
-      // The lattice wraps by period, so the value at 128 px equals the value at 0. C# % keeps the
-      // sign, so this only wraps correctly for non-negative coordinates.
-      float a = Hash(ix % period, iy % period, seed);
-      float b = Hash((ix + 1) % period, iy % period, seed);
-      float c = Hash(ix % period, (iy + 1) % period, seed);
-      float d = Hash((ix + 1) % period, (iy + 1) % period, seed);
+      // The lattice wraps by period (periodY along y), so the value at 128 px equals the value at
+      // 0. C# % keeps the sign, so this only wraps correctly for non-negative coordinates.
+      float a = Hash(ix % period, iy % periodY, seed);
+      float b = Hash((ix + 1) % period, iy % periodY, seed);
+      float c = Hash(ix % period, (iy + 1) % periodY, seed);
+      float d = Hash((ix + 1) % period, (iy + 1) % periodY, seed);
       return Mathf.Lerp(Mathf.Lerp(a, b, tx), Mathf.Lerp(c, d, tx), ty);
     }
 
@@ -212,9 +214,9 @@ namespace HomesteadPack {
       Color dark = new Color(0.31f, 0.22f, 0.19f), light = new Color(0.42f, 0.31f, 0.26f);
       for (int y = 0; y < 128; y++)
       for (int x = 0; x < 128; x++) {
-        // y is scaled down, so features are stretched 4x and 2x along y, giving lengthwise grain.
-        // The weights sum to 1.
-        float grain = Noise(x, y * 0.25f, 16, 1) * 0.55f + Noise(x, y * 0.5f, 32, 2) * 0.3f + Noise(x, y, 64, 3) * 0.15f;
+        // y has 4x and 2x fewer lattice cells, so features are stretched along y, giving lengthwise
+        // grain that still wraps at 128 px. The weights sum to 1.
+        float grain = Noise(x, y, 16, 1, 4) * 0.55f + Noise(x, y, 32, 2, 16) * 0.3f + Noise(x, y, 64, 3) * 0.15f;
         float blotch = Noise(x, y, 2, 5);
         Color col = Color.Lerp(dark, light, Mathf.Clamp01(grain * 0.8f + blotch * 0.2f));
         // Quantised to 24 levels for a flat pixel-art look.

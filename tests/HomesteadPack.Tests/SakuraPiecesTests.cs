@@ -54,6 +54,17 @@ namespace HomesteadPack.Tests
         });
 
         [Fact]
+        public void ThePaintedBarkRepeatsWithoutASeam()
+        {
+            // With Repeat wrap the last row meets the first. Where the grain changes between two
+            // rows, pixels step one 1/24 level (a light streak steps more), and no more of them
+            // step across that edge than between any two rows inside.
+            Canvas2D bark = SakuraTextures.BarkCanvas();
+            int Steps(int a, int b) => Enumerable.Range(0, 128).Count(x => Mathf.Abs(bark.Get(x, a).r - bark.Get(x, b).r) is > 0.001f and < 0.05f);
+            Assert.True(Steps(127, 0) <= Enumerable.Range(0, 127).Max(y => Steps(y, y + 1)));
+        }
+
+        [Fact]
         public void SwayDistanceFollowsTheSwaySettings() => Fresh.Run(() =>
         {
             Session.Start();
