@@ -119,8 +119,8 @@ namespace HomesteadPack
                         continue;
                     foreach (Achievement.DictStatRequirement req in a.m_itemCraftTriggers)
                     {
-                        // Only equality requirements of at most one craft can be met this way.
-                        if (req.m_operator != RequirementOperator.Equals || req.m_amount > 1f)
+                        // Only equality requirements of exactly one craft can be met this way.
+                        if (req.m_operator != RequirementOperator.Equals || req.m_amount != 1f)
                             continue;
                         if (string.IsNullOrEmpty(req.m_stat))
                             continue;
