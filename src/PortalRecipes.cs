@@ -9,7 +9,7 @@ using UnityEngine;
 namespace HomesteadPack
 {
     /// <summary>
-    /// M14: configurable crafting cost for teleport portals. Other mods may also rewrite a piece's
+    /// Configurable crafting cost for teleport portals. Other mods may also rewrite a piece's
     /// recipe, so instead of a one-shot assignment this re-applies our recipe from early-priority
     /// prefixes at every point where the recipe is read, writing .m_resources only when it differs
     /// and only once our recipe has actually parsed.

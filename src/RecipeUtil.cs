@@ -6,7 +6,7 @@ using UnityEngine;
 namespace HomesteadPack
 {
     /// <summary>
-    /// M3: shared parser/builder for "Item:Amount,Item:Amount" recipe strings. Build returns null
+    /// Shared parser/builder for "Item:Amount,Item:Amount" recipe strings. Build returns null
     /// on any problem so the caller keeps the previous valid m_resources array untouched (a typo'd
     /// name or out-of-range amount can never strip a piece of its costs entirely).
     /// </summary>
