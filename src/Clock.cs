@@ -16,7 +16,7 @@ namespace HomesteadPack
         // ----- artwork -----------------------------------------------------
         private static Sprite _frame;
         private static Sprite _stripSprite;
-        private static Sprite _marker;
+        private static Sprite _markerSprite;
         private static Sprite _glowSprite;
         /// index 0-4: the sun in each of its five colour states;
         /// index 5-12: the moon in each of its eight phases.
@@ -25,7 +25,7 @@ namespace HomesteadPack
         private RectTransform _root;
         private RectTransform _parentRt;
         private CanvasGroup _group;
-        private Image _bg, _icon, _icon2, _glow, _strip, _marker1;
+        private Image _bg, _icon, _iconNext, _glow, _strip, _marker;
         private float _nextVisual;
         private RectTransform _markerRt, _stripRt;
         private TMP_Text _time, _phase, _day;
@@ -153,11 +153,11 @@ namespace HomesteadPack
             _bg = NewImage("Bg", _root);
             _glow = NewImage("IconGlow", _root);
             _icon = NewImage("Icon", _root);
-            _icon2 = NewImage("IconNext", _root);         // the next state, cross-faded as time goes on
+            _iconNext = NewImage("IconNext", _root);         // the next state, cross-faded as time goes on
             _strip = NewImage("Strip", _root);
             _stripRt = _strip.rectTransform;
-            _marker1 = NewImage("Marker", _root);
-            _markerRt = _marker1.rectTransform;
+            _marker = NewImage("Marker", _root);
+            _markerRt = _marker.rectTransform;
             _time = NewText("Time", _root, mm.m_biomeNameSmall, TextAlignmentOptions.MidlineLeft);
             _phase = NewText("Phase", _root, mm.m_biomeNameSmall, TextAlignmentOptions.MidlineRight);
             _day = NewText("Day", _root, mm.m_biomeNameSmall, TextAlignmentOptions.MidlineRight);
@@ -244,18 +244,18 @@ namespace HomesteadPack
             float iconSize = Mathf.Min(textRowH, 38f);
             bool showIcon = HomesteadPlugin.ClockShowIcon.Value;
             _icon.gameObject.SetActive(showIcon);
-            _icon2.gameObject.SetActive(showIcon);
+            _iconNext.gameObject.SetActive(showIcon);
             _glow.gameObject.SetActive(showIcon);
             // The icon is centred 8 px plus half its size from the left edge, on the row's centre
             // line.
             var iconPos = new Vector2(8f + iconSize * 0.5f, textRowY);
             Place(_icon.rectTransform, iconPos, new Vector2(iconSize, iconSize), new Vector2(0.5f, 0.5f), TL);
-            Place(_icon2.rectTransform, iconPos, new Vector2(iconSize, iconSize), new Vector2(0.5f, 0.5f), TL);
+            Place(_iconNext.rectTransform, iconPos, new Vector2(iconSize, iconSize), new Vector2(0.5f, 0.5f), TL);
             // The glow is 1.7 times the icon, so it shows as a halo around it.
             Place(_glow.rectTransform, iconPos, new Vector2(iconSize * 1.7f, iconSize * 1.7f), new Vector2(0.5f, 0.5f), TL);
             _glow.sprite = _glowSprite;
             _icon.sprite = _icons[0];
-            _icon2.sprite = _icons[0];
+            _iconNext.sprite = _icons[0];
             _nextVisual = 0f;            // force a repaint on the first Update
 
             float textLeftPadded = 8f + (showIcon ? iconSize + 6f : 0f);
@@ -304,7 +304,7 @@ namespace HomesteadPack
             }
 
             _strip.gameObject.SetActive(showStrip);
-            _marker1.gameObject.SetActive(showStrip);
+            _marker.gameObject.SetActive(showStrip);
             if (showStrip)
             {
                 float innerW = w - 16f;                                    // 8 px margin each side
@@ -316,8 +316,8 @@ namespace HomesteadPack
                 // The marker sits 6 px above the strip's centre line. Its x is only a start value;
                 // it is rewritten every frame from the day fraction.
                 Place(_markerRt, new Vector2(8f, -(h - 7f) + stripH * 0.5f + 3f), new Vector2(9f, 7f), new Vector2(0.5f, 0.5f), TL);
-                _marker1.sprite = _marker;
-                _marker1.color = Color.white;
+                _marker.sprite = _markerSprite;
+                _marker.color = Color.white;
             }
         }
 
@@ -427,8 +427,8 @@ namespace HomesteadPack
                 _nextVisual = Time.unscaledTime + 0.066f;
 
                 // Hours from 0 up to 24; 0.25 of the day is 6.0.
-                float day = dayFrac * 24f;
-                Color accent = ClockArt.AccentAt(day);
+                float hour = dayFrac * 24f;
+                Color accent = ClockArt.AccentAt(hour);
                 _phase.color = Color.Lerp(Soft, accent, 0.85f);
                 _time.color = Color.Lerp(Gold, accent, 0.3f);
                 _day.color = Color.Lerp(GoldDim, accent, 0.25f);
@@ -436,26 +436,26 @@ namespace HomesteadPack
                     Mathf.Lerp(1f, accent.b, 0.22f), HomesteadPlugin.ClockBackgroundOpacity.Value);
 
                 _glow.color = new Color(accent.r, accent.g, accent.b, 0.30f);
-                if (_marker1.gameObject.activeSelf)
-                    _marker1.color = Color.Lerp(Color.white, accent, 0.5f);
+                if (_marker.gameObject.activeSelf)
+                    _marker.color = Color.Lerp(Color.white, accent, 0.5f);
 
                 // which sun/moon state is up now, and how far along the next one's fade is
                 int cur, next;
                 float fade;
-                ClockArt.IconAt(day, env.GetDay(), out cur, out next, out fade);
+                ClockArt.IconAt(hour, env.GetDay(), out cur, out next, out fade);
                 if (_icon.gameObject.activeSelf)
                 {
                     _icon.sprite = _icons[cur];
-                    _icon2.sprite = _icons[next];
+                    _iconNext.sprite = _icons[next];
                     // The current icon fades out as the next one fades in, so the two alphas
                     // always add up to 1.
                     _icon.color = new Color(1f, 1f, 1f, cur == next ? 1f : 1f - fade);
-                    _icon2.color = new Color(1f, 1f, 1f, cur == next ? 0f : fade);
-                    _icon2.enabled = cur != next;   // one sprite is enough while no fade is in progress
+                    _iconNext.color = new Color(1f, 1f, 1f, cur == next ? 0f : fade);
+                    _iconNext.enabled = cur != next;   // one sprite is enough while no fade is in progress
                 }
             }
 
-            if (_marker1.gameObject.activeSelf)
+            if (_marker.gameObject.activeSelf)
             {
                 float stripW = _stripRt.sizeDelta.x;
                 var mp = _markerRt.anchoredPosition;
@@ -505,8 +505,8 @@ namespace HomesteadPack
                 _statusBaseKnown = true;
             }
 
-            bool raise = clockVisible && HomesteadPlugin.ClockShiftStatusEffects.Value;
-            if (raise)
+            bool shift = clockVisible && HomesteadPlugin.ClockShiftStatusEffects.Value;
+            if (shift)
             {
                 // Example: height 50 at scale 1.2 with a 4 px gap moves the bar 64 px down.
                 float drop = HomesteadPlugin.ClockHeight.Value * HomesteadPlugin.ClockScale.Value
@@ -573,15 +573,15 @@ namespace HomesteadPack
                 return;
 
             // the sun in every colour state, then the moon in every phase
-            _icons = new Sprite[5 + 8];
-            for (int s = 0; s < 5; s++)
+            _icons = new Sprite[ClockArt.IconCount];
+            for (int s = 0; s < ClockArt.SunIcons; s++)
                 _icons[s] = ClockArt.PaintSunState(s).ToSprite();
-            for (int p = 0; p < 8; p++)
-                _icons[5 + p] = ClockArt.PaintMoonPhase(p).ToSprite();
+            for (int p = 0; p < ClockArt.MoonIcons; p++)
+                _icons[ClockArt.SunIcons + p] = ClockArt.PaintMoonPhase(p).ToSprite();
             _glowSprite = ClockArt.PaintGlow().ToSprite();
             _frame = ClockArt.PaintFrame().ToSprite(new Vector4(9f, 9f, 9f, 9f));   // keep the frame corners square at any size
             _stripSprite = ClockArt.PaintStrip().ToSprite();
-            _marker = ClockArt.PaintMarker().ToSprite();
+            _markerSprite = ClockArt.PaintMarker().ToSprite();
         }
     }
 
