@@ -13,9 +13,9 @@ namespace HomesteadPack
         public const int SunIcons = 5;
         public const int MoonIcons = 8;
         /// <summary>
-        /// This must equal SunIcons + MoonIcons, with the moon icons placed after the sun icons.
+        /// The moon icons are placed after the sun icons.
         /// </summary>
-        public const int IconCount = 13;
+        public const int IconCount = SunIcons + MoonIcons;
 
         private static readonly Color Gold = new Color(0.86f, 0.69f, 0.38f, 1f);
         private static readonly Color GoldDark = new Color(0.50f, 0.37f, 0.19f, 1f);
@@ -107,7 +107,7 @@ namespace HomesteadPack
                 // reaches 0.32.
                 float setWarmth = Mathf.Clamp01(1f - Mathf.Abs(d) / 0.32f);
                 sky = Color.Lerp(sky, sunset, setWarmth * 0.8f);
-                for (int y = 0; y < 8; y++)
+                for (int y = 0; y < fh; y++)
                 {
                     float mul = (y == 0 || y == 7) ? 0.7f : (y == 1 ? 1.08f : 1.0f);   // edge shadows + bright line
                     c.Set(x, y, new Color(sky.r * mul, sky.g * mul, sky.b * mul, 1f));
@@ -126,12 +126,12 @@ namespace HomesteadPack
                 // Hours 6, 12 and 18 land on columns 64, 128 and 192. Set replaces rather than
                 // blends, so these pixels take alpha 0.9.
                 int px = Mathf.RoundToInt(hours[i] / 24f * fw);
-                for (int y = 0; y < 8; y++)
+                for (int y = 0; y < fh; y++)
                     c.Set(px, y, new Color(0.96f, 0.78f, 0.42f, 0.9f));
             }
             // gold ridge lines
             for (int x = 0; x < fw; x++) { c.Set(x, 0, GoldDark); c.Set(x, 7, GoldDark); }
-            for (int y = 0; y < 8; y++) { c.Set(0, y, GoldDark); c.Set(fw - 1, y, GoldDark); }
+            for (int y = 0; y < fh; y++) { c.Set(0, y, GoldDark); c.Set(fw - 1, y, GoldDark); }
             return c;
         }
 
@@ -322,14 +322,14 @@ namespace HomesteadPack
         }
 
         // ============================================================= the day cycle
-        private static int MoonFrame(int h) { return SunIcons + (((h % MoonIcons) + MoonIcons) % MoonIcons); }
+        private static int MoonFrame(int day) { return SunIcons + (((day % MoonIcons) + MoonIcons) % MoonIcons); }
 
         // Sun segment containing `hour`, or -1 at night.
         private static int Segment(float hour)
         {
             // Segments run 5–7 horizon, 7–11 to-noon, 11–14 noon, 14–17 to-night and 17–19.5
             // setting.
-            if (hour < SegStart[0] || hour >= SegStart[5]) return -1;
+            if (hour < SegStart[0] || hour >= SegStart[SunIcons]) return -1;
             for (int k = 0; k < SunIcons; k++)
                 if (hour < SegStart[k + 1]) return k;
             return SunIcons - 1;
@@ -362,9 +362,8 @@ namespace HomesteadPack
                 {
                     // The 5h start blends in from the moon and the 19.5h start blends out to it.
                     // Every other start hands segment k - 1 to k.
-                    int ya = k == 0 ? MoonFrame(day) : k - 1;
-                    int yb = k == SunIcons ? MoonFrame(day) : k;
-                    a = ya; b = yb;
+                    a = k == 0 ? MoonFrame(day) : k - 1;
+                    b = k == SunIcons ? MoonFrame(day) : k;
                     // t runs 0 to 1 across p ± 0.4. At 10.9h, near the 11h start, icon 1 blends
                     // into 2 with t = SmoothStep(0.375). Starts lie at least 2h apart, so at most
                     // one window matches.
