@@ -68,8 +68,8 @@ namespace HomesteadPack
             {
                 // Coverage is the overlap of the pixel with the rectangle on each axis. With y0 =
                 // 20.5, row 20 gets half coverage and row 21 full.
-                float cx = Mathf.Clamp01(Mathf.Min(px + 1f, x1) - Mathf.Max((float)px, x0));
-                float cy = Mathf.Clamp01(Mathf.Min(py + 1f, y1) - Mathf.Max((float)py, y0));
+                float cx = Mathf.Clamp01(Mathf.Min(px + 1f, x1) - Mathf.Max(px, x0));
+                float cy = Mathf.Clamp01(Mathf.Min(py + 1f, y1) - Mathf.Max(py, y0));
                 Blend(px, py, c, cx * cy);
             }
         }

@@ -185,7 +185,7 @@ namespace HomesteadPack {
       int h = x * 374761393 + y * 668265263 + seed * 1274126177;
       h = (h ^ (int)((uint)h >> 13)) * 1274126177;
       // Keeps the low 24 bits and scales them to 0..1 inclusive.
-      return (float)((uint)(h ^ (int)((uint)h >> 16)) & 0xFFFFFFu) / 16777215f;
+      return ((uint)(h ^ (int)((uint)h >> 16)) & 0xFFFFFFu) / 16777215f;
     }
 
     // Tileable value noise over a 128 px square with the given lattice period (along y, periodY
