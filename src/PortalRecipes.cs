@@ -170,7 +170,7 @@ namespace HomesteadPack
                     foreach (Patch pr in p.Prefixes) owners.Add(pr.owner);
                     foreach (Patch pr in p.Postfixes) owners.Add(pr.owner);
                     foreach (Patch pr in p.Transpilers) owners.Add(pr.owner);
-                    sb.Append($"{m.DeclaringType.Name}.{m.Name} patched by: {string.Join(", ", new List<string>(owners))}; ");
+                    sb.Append($"{m.DeclaringType.Name}.{m.Name} patched by: {string.Join(", ", owners)}; ");
                 }
                 HomesteadPlugin.Log.LogInfo("[Portals] " + sb);
             }
