@@ -309,15 +309,14 @@ namespace HomesteadPack
 
             // Sway base is 42% of the first model's height, with a minimum of 0.05. A height of 6
             // gives 2.52, and a height of 0.1 gives 0.05.
-            float h = Mathf.Max(0.05f, 0.42f * height);
-            tm.SwayBase = h;
-            foreach (var tex in new[] { tm.Bark, tm.Flower })
+            tm.SwayBase = Mathf.Max(0.05f, 0.42f * height);
+            foreach (var mat in new[] { tm.Bark, tm.Flower })
             {
-                if (tex == null) continue;
-                if (tex.HasProperty("_Height"))
-                    tex.SetFloat("_Height", Mathf.Max(0.8f, height * 1.25f));
-                if (tex.HasProperty("_SwaySpeed"))
-                    tex.SetFloat("_SwaySpeed", 14f);
+                if (mat == null) continue;
+                if (mat.HasProperty("_Height"))
+                    mat.SetFloat("_Height", Mathf.Max(0.8f, height * 1.25f));
+                if (mat.HasProperty("_SwaySpeed"))
+                    mat.SetFloat("_SwaySpeed", 14f);
             }
 
             TreeMatsById[id] = tm;
@@ -475,8 +474,8 @@ namespace HomesteadPack
             }
 
             Piece piece = root.AddComponent<Piece>();
-            GameObject saplingPrim = PrefabManager.Instance.GetPrefab("Beech_Sapling");
-            Piece saplingPiece = saplingPrim != null ? saplingPrim.GetComponent<Piece>() : null;
+            GameObject saplingPrefab = PrefabManager.Instance.GetPrefab("Beech_Sapling");
+            Piece saplingPiece = saplingPrefab != null ? saplingPrefab.GetComponent<Piece>() : null;
             // Beech_Sapling's place effect is preferred, then wood_floor's. If neither exists, the
             // piece keeps the default.
             if (saplingPiece != null)
@@ -533,8 +532,8 @@ namespace HomesteadPack
             var visuals = root.AddComponent<SakuraVisuals>();
 
             // Every piece has exactly five levels. They are V0 to V4.
-            GameObject[] variants = new GameObject[5];
-            ParticleSystem[] petals = new ParticleSystem[5];
+            GameObject[] variants = new GameObject[SakuraData.VariantCount];
+            ParticleSystem[] petals = new ParticleSystem[SakuraData.VariantCount];
 
             // Low quality: only the coarse mesh.
             bool lowQuality = !HomesteadPlugin.SakuraCards.Value;
@@ -877,23 +876,23 @@ namespace HomesteadPack
                                                  Vector3 box, float size)
         {
             if (_petalTemplate == null || _petalMat == null) return null;
-            GameObject ps = UnityEngine.Object.Instantiate(_petalTemplate, parent);
-            ps.name = "Petals";
-            ps.transform.localPosition = localPos;
-            ps.transform.localRotation = Quaternion.identity;
-            ps.transform.localScale = Vector3.one;
-            ps.SetActive(true);
+            GameObject go = UnityEngine.Object.Instantiate(_petalTemplate, parent);
+            go.name = "Petals";
+            go.transform.localPosition = localPos;
+            go.transform.localRotation = Quaternion.identity;
+            go.transform.localScale = Vector3.one;
+            go.SetActive(true);
 
             // All petal objects on the 'effect' layer.
-            foreach (Transform tr in ps.GetComponentsInChildren<Transform>(true))
+            foreach (Transform tr in go.GetComponentsInChildren<Transform>(true))
                 tr.gameObject.layer = Mathf.Max(0, LayerMask.NameToLayer("effect"));
 
             // Stop and clear the cloned system before reconfiguring it.
-            var ps0 = ps.GetComponent<ParticleSystem>();
+            var ps = go.GetComponent<ParticleSystem>();
             // The cloned system is stopped and cleared first, because Unity does not allow
             // main.duration to be changed while a system is playing.
-            ps0.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var main = ps0.main;
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = ps.main;
             main.loop = true;
             // The system never starts on its own, so playback has to be started from outside.
             main.playOnAwake = false;
@@ -914,16 +913,16 @@ namespace HomesteadPack
             main.startColor = new ParticleSystem.MinMaxGradient(
                 new Color(1f, 0.88f, 0.9f, 1f), new Color(0.97f, 0.72f, 0.8f, 1f));
 
-            var em = ps0.emission;
+            var em = ps.emission;
             em.rateOverTime = 1.5f; // only a few petals at a time
 
-            var shape = ps0.shape;
+            var shape = ps.shape;
             shape.enabled = true;
             // The box shape is scaled by the crown size computed in Assemble.
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = box;
 
-            var vel = ps0.velocityOverLifetime;
+            var vel = ps.velocityOverLifetime;
             vel.enabled = true;
             vel.space = ParticleSystemSimulationSpace.World;
             vel.x = new ParticleSystem.MinMaxCurve(0.1f, 0.6f);
@@ -932,17 +931,17 @@ namespace HomesteadPack
             vel.y = new ParticleSystem.MinMaxCurve(-0.35f, -0.12f);
             vel.z = new ParticleSystem.MinMaxCurve(-0.2f, 0.3f);
 
-            var rot = ps0.rotationOverLifetime;
+            var rot = ps.rotationOverLifetime;
             rot.enabled = true;
             rot.z = new ParticleSystem.MinMaxCurve(-2f, 2f);
 
-            var noise = ps0.noise;
+            var noise = ps.noise;
             noise.enabled = true;
             noise.strength = 0.4f;
             noise.frequency = 0.35f;
             noise.scrollSpeed = 0.3f;
 
-            var col = ps0.colorOverLifetime;
+            var col = ps.colorOverLifetime;
             col.enabled = true;
             var grad = new Gradient();
             // Alpha fades in over the first 12% of a petal's life and out over the last 25%.
@@ -953,24 +952,24 @@ namespace HomesteadPack
             col.color = grad;
 
             // Turn off the template's collision, sub emitters, lights and trails.
-            var coll = ps0.collision;
+            var coll = ps.collision;
             // These modules are turned off here so petals do not collide, spawn sub-particles,
             // emit light or leave trails.
             coll.enabled = false;
-            var sub = ps0.subEmitters;
+            var sub = ps.subEmitters;
             sub.enabled = false;
-            var lightsM = ps0.lights;
-            lightsM.enabled = false;
-            var trails = ps0.trails;
+            var lights = ps.lights;
+            lights.enabled = false;
+            var trails = ps.trails;
             trails.enabled = false;
 
-            var r = ps.GetComponent<ParticleSystemRenderer>();
+            var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = _petalMat;
             // Petals neither cast nor receive shadows.
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
 
-            return ps0;
+            return ps;
         }
 
     }
